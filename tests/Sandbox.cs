@@ -1,0 +1,10 @@
+using System; using System.IO; using System.Runtime.CompilerServices;
+namespace System.Runtime.CompilerServices { sealed class ModuleInitializerAttribute : Attribute { } }
+/// <summary>
+/// Runs before any test touches Program, so its Root, log and network key land in a temporary
+/// LocalApplicationData and the user's own folders are left alone.
+/// </summary>
+static class Sandbox {
+  internal static readonly string Data = Path.Combine(Path.GetTempPath(), "ObvoTra.Tests-" + Guid.NewGuid().ToString("N"));
+  [ModuleInitializer] internal static void Start() { Directory.CreateDirectory(Data); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data); }
+}
