@@ -29,7 +29,7 @@ sealed class NetworkReporter : IDisposable {
   /// is tried before IPv6.
   /// </summary>
   internal static string LocalAddress() {
-    foreach (string target in new[] { "8.8.8.8", "2001:4860:4860::8888" }) try {
+    foreach (string target in (Environment.GetEnvironmentVariable("OBVOTRA_PROBE") ?? "8.8.8.8 2001:4860:4860::8888").Split(' ')) try {
       IPAddress address = IPAddress.Parse(target);
       using (Socket socket = new Socket(address.AddressFamily, SocketType.Dgram, ProtocolType.Udp)) {
         socket.Connect(new IPEndPoint(address, 53));

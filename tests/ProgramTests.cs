@@ -1,4 +1,4 @@
-using System; using Xunit;
+using System; using System.Diagnostics; using System.IO; using System.Linq; using System.Threading; using Xunit;
 
 public class ProgramTests {
   [Fact] public void QuoteWrapsAPathAndRefusesOneThatBreaksOut() {
@@ -14,5 +14,15 @@ public class ProgramTests {
     string args = Program.BrowserArgs();
     Assert.Contains("#network_key=" + NetworkReporter.Key + " ", args);
     Assert.Contains(" --autoplay-policy=no-user-gesture-required", args);
+  }
+  [Fact] public void TheWatchdogFindsTheBrowserItOpenedAndClosesIt() {
+    string chrome = Path.Combine(Sandbox.Data, "Google", "Chrome", "Application", "chrome.exe"); Directory.CreateDirectory(Path.GetDirectoryName(chrome));
+    File.WriteAllText(chrome, "#!/usr/bin/env bash\nexec -a \"$0\" perl -e 'sleep 600' -- \"$@\"\n"); Process.Start("chmod", "+x " + chrome).WaitForExit();
+    Assert.Equal(chrome, Program.Chrome());
+    Program.Launch(Program.Chrome(), Program.BrowserArgs());
+    for (int i = 0; i < 50 && Program.BrowserPids().Length == 0; i++) Thread.Sleep(100);
+    Assert.Single(Program.BrowserPids());
+    Program.CloseBrowser();
+    Assert.Empty(Program.BrowserPids());
   }
 }

@@ -6,5 +6,5 @@ namespace System.Runtime.CompilerServices { sealed class ModuleInitializerAttrib
 /// </summary>
 static class Sandbox {
   internal static readonly string Data = Path.Combine(Path.GetTempPath(), "ObvoTra.Tests-" + Guid.NewGuid().ToString("N"));
-  [ModuleInitializer] internal static void Start() { Directory.CreateDirectory(Data); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data); }
+  [ModuleInitializer] internal static void Start() { Directory.CreateDirectory(Data); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data); Environment.SetEnvironmentVariable("OBVOTRA_PROBE", "127.0.0.1"); }
 }
