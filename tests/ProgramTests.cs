@@ -1,4 +1,6 @@
+extern alias obvotra;
 using System; using System.Diagnostics; using System.IO; using System.Linq; using System.Threading; using Xunit;
+using StopEvent = obvotra::System.Threading.EventWaitHandle;
 
 public class ProgramTests {
   [Fact] public void QuoteWrapsAPathAndRefusesOneThatBreaksOut() {
@@ -24,5 +26,9 @@ public class ProgramTests {
     Assert.Single(Program.BrowserPids());
     Program.CloseBrowser();
     Assert.Empty(Program.BrowserPids());
+  }
+  [Fact] public void SignalStopSetsTheRunningPlayersEventAndIgnoresAMissingOne() {
+    using (var stop = new StopEvent(false, EventResetMode.ManualReset, Program.StopName)) { stop.Reset(); Program.SignalStop(); Assert.True(stop.WaitOne(0)); }
+    Program.SignalStop();
   }
 }
