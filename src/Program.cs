@@ -293,6 +293,18 @@ static class Program
             // player to exit; the browser profile and log under Root are left in place.
             try { File.Delete(Installed); break; }
             catch (IOException) { if (i >= 30) throw; Thread.Sleep(500); }
+            // Windows refuses to delete a running image, and this process runs from Installed, so a
+            // hidden PowerShell waits for it to exit and then deletes the executable, retried the same way.
+            catch (UnauthorizedAccessException)
+            {
+                var delete = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -Command Wait-Process -Id " +
+                    Process.GetCurrentProcess().Id + " -ErrorAction Ignore; for ($i = 0; $i -le 30 -and (Test-Path -LiteralPath $env:OBVOTRA_INSTALLED); $i++) " +
+                    "{ Remove-Item -LiteralPath $env:OBVOTRA_INSTALLED -Force -ErrorAction Ignore; Start-Sleep -Milliseconds 500 }") {
+                    UseShellExecute = false, CreateNoWindow = true };
+                delete.EnvironmentVariables["OBVOTRA_INSTALLED"] = Installed;
+                Process.Start(delete);
+                break;
+            }
         }
         MessageBox.Show(ProductName + " has been uninstalled. Saved pairing data remains in " + Root, MenuName);
     }
