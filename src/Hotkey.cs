@@ -13,7 +13,7 @@ sealed class Hotkey : NativeWindow, IDisposable {
     stop = action; CreateHandle(new CreateParams { Caption = "" });
     // Failure to register is fatal to the caller; the handle is released first.
     if (!RegisterHotKey(Handle, 1, Modifiers, Key)) { fallback.Dispose(); DestroyHandle(); throw new InvalidOperationException("Ctrl+Alt+Q could not be registered. Close any other application using this shortcut, then start ObvoTra again."); }
-    fallback.Interval = 50; fallback.Tick += (s,e) => CheckKeys((GetAsyncKeyState(0x11)&0x8000)!=0,(GetAsyncKeyState(0x12)&0x8000)!=0,(GetAsyncKeyState(0x51)&0x8000)!=0);
+    fallback.Interval = 50; fallback.Tick += (s,e) => CheckKeys((GetAsyncKeyState(0x11)&0x8000)!=0,(GetAsyncKeyState(0x12)&0x8000)!=0,(GetAsyncKeyState((int)Key)&0x8000)!=0);
     fallback.Start();
   }
   /// <summary>
