@@ -126,23 +126,23 @@ internal sealed class NativeUpdates: IDisposable {
         // An abandoned mutex means its holder ended without releasing it, so it counts as
         // acquired.
         try { try { owned = mutex.WaitOne(TimeSpan.FromSeconds(30)); } catch (AbandonedMutexException) { owned = true; } if (!owned) throw new InvalidOperationException("Stop the previous player before upgrading"); } finally { if (owned) mutex.ReleaseMutex(); } }
-        Directory.CreateDirectory(Program.Root); using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) {
-            string current = key.GetValue("ObvoTra Player") as string;
+        Directory.CreateDirectory(Program.Root); using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Program.RunKey)) {
+            string current = key.GetValue(Program.ProductName) as string;
             bool installedCopyPresent = File.Exists(Path.Combine(Program.Root, "ObvoTra.exe"));
             // The Run entry is written when one already exists, or when there is no copy at Root.
             // If a Root copy exists with no entry, autostart is left off.
-            if (current != null || !installedCopyPresent) key.SetValue("ObvoTra Player", Program.Quote(Program.Installed) + " /run"); }
+            if (current != null || !installedCopyPresent) key.SetValue(Program.ProductName, Program.Quote(Program.Installed) + " /run"); }
         // The uninstall key is removed only when its command points at the copy under Root, so
         // entries owned by other installs stay.
         bool ownedUninstall = false; using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Program.UninstallKey)) { string command = key == null ? null : key.GetValue("UninstallString") as string; ownedUninstall = command != null && command.IndexOf(Path.Combine(Program.Root, "ObvoTra.exe"), StringComparison.OrdinalIgnoreCase) >= 0; }
         if (ownedUninstall) Registry.CurrentUser.DeleteSubKeyTree(Program.UninstallKey, false);
-        string start = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ObvoTra"); Directory.CreateDirectory(start); Program.Shortcut(Path.Combine(start, "ObvoTra Player.lnk"), "/run"); Program.Shortcut(Path.Combine(start, "Stop ObvoTra.lnk"), "/stop"); Program.Shortcut(Path.Combine(start, "Uninstall ObvoTra.lnk"), "/uninstall"); Program.Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ObvoTra Player.lnk"), "/run"); }
+        string start = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Program.MenuName); Directory.CreateDirectory(start); Program.Shortcut(Path.Combine(start, "ObvoTra Player.lnk"), "/run"); Program.Shortcut(Path.Combine(start, Program.StopShortcut + ".lnk"), "/stop"); Program.Shortcut(Path.Combine(start, Program.UninstallShortcut + ".lnk"), "/uninstall"); Program.Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ObvoTra Player.lnk"), "/run"); }
     /// <summary>
     /// Only a Run entry that contains the installed path is deleted.
     /// </summary>
-    public static void RemoveStartup() { Program.SignalStop(); using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) { string value = key.GetValue("ObvoTra Player") as string; if (value != null && value.Contains(Program.Installed)) key.DeleteValue("ObvoTra Player", false); }
-        string start = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ObvoTra");
-        foreach (string path in new[] { Path.Combine(start, "ObvoTra Player.lnk"), Path.Combine(start, "Stop ObvoTra.lnk"), Path.Combine(start, "Uninstall ObvoTra.lnk"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ObvoTra Player.lnk") })
+    public static void RemoveStartup() { Program.SignalStop(); using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Program.RunKey)) { string value = key.GetValue(Program.ProductName) as string; if (value != null && value.Contains(Program.Installed)) key.DeleteValue(Program.ProductName, false); }
+        string start = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Program.MenuName);
+        foreach (string path in new[] { Path.Combine(start, "ObvoTra Player.lnk"), Path.Combine(start, Program.StopShortcut + ".lnk"), Path.Combine(start, Program.UninstallShortcut + ".lnk"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ObvoTra Player.lnk") })
             if (File.Exists(path)) { dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); dynamic shortcut = shell.CreateShortcut(path); if (string.Equals((string)shortcut.TargetPath, Program.Installed, StringComparison.OrdinalIgnoreCase)) File.Delete(path); } }
     /// <summary>
     /// Velopack's Update.exe is started with --uninstall and performs the removal itself.
