@@ -328,8 +328,8 @@ static class Program
 
         int launches = 0;
         int cancels = 0;
-        Action<bool> markTest = start => { if (start) launches++; else cancels++; };
-        using (var countdown = new StartupCountdown(markTest, null))
+        Action<bool> count = start => { if (start) launches++; else cancels++; };
+        using (var countdown = new StartupCountdown(count, null))
         {
             // The countdown must launch exactly once at 15 seconds: 14.99 s does nothing, and
             // later ticks must not start it again.
@@ -339,7 +339,7 @@ static class Program
             countdown.UpdateCountdown(TimeSpan.FromSeconds(16));
             if (launches != 1 || cancels != 0) return 10;
         }
-        using (var countdown = new StartupCountdown(markTest, null))
+        using (var countdown = new StartupCountdown(count, null))
         {
             countdown.CancelStartup();
             countdown.UpdateCountdown(TimeSpan.FromSeconds(20));
